@@ -281,10 +281,10 @@ namespace testcertificat
         {
             X509Certificate2 Result = null;
             X509Store CertificateStore = new X509Store(StoreName.My);
-            CertificateStore.Open(OpenFlags.OpenExistingOnly);
 
             try
             {
+                CertificateStore.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection CertificateCollection = CertificateStore.Certificates.Find(X509FindType.FindBySubjectName, SubjectName, false);
                 if (CertificateCollection.Count >= 0)
                 {
