@@ -97,5 +97,36 @@ namespace testcertificat.Tests
 
             Assert.Contains("ne possède pas de clé privée", Run(WriteP12("sanscle", SignerDecrypter, false)));
         }
+
+        [Fact]
+        public void Correction_EnEchecRendLeFichierEtNettoie()
+        {
+            string p12 = Path.Combine(home, "erin.p12");
+            WriteP12("erin", SignerDecrypter);
+            byte[] original = File.ReadAllBytes(p12);
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = home;
+            try
+            {
+                // openssl.exe déjà exécutable (réécrit par la correction, il garde ses droits) : mauvais mot de passe, openssl échoue
+                File.WriteAllBytes("openssl.exe", new byte[0]);
+                File.SetUnixFileMode("openssl.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                Assert.False(Program.CorrectionKeyExchangeAlgorithm(p12, "faux"));
+                Assert.Equal(original, File.ReadAllBytes(p12));
+                Assert.False(File.Exists(p12 + ".backup"));
+                Assert.False(File.Exists("openssl.exe"));
+
+                // sauvegarde d'une exécution précédente : rien n'est écrasé, les exécutables sont supprimés
+                File.WriteAllText(p12 + ".backup", "ancien");
+                Assert.False(Program.CorrectionKeyExchangeAlgorithm(p12, "secret"));
+                Assert.Equal(original, File.ReadAllBytes(p12));
+                Assert.Equal("ancien", File.ReadAllText(p12 + ".backup"));
+                Assert.False(File.Exists("openssl.exe"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+        }
     }
 }

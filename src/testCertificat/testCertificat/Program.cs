@@ -337,8 +337,10 @@ namespace testcertificat
         public static bool CorrectionKeyExchangeAlgorithm(string p12Filename, string p12Password)
         {
             bool correctResult = false;
+            bool backupDone = false;
 
             string cmdLine;
+            string backupFilename = p12Filename + ".backup";
 
             // on a besoin d'utiliser openssl pour corriger le fichier
 
@@ -348,8 +350,8 @@ namespace testcertificat
                 File.WriteAllBytes(@"libeay32.dll", Properties.Resources.libeay32);
                 File.WriteAllBytes(@"openssl.exe", Properties.Resources.openssl);
 
-                string backupFilename = p12Filename + ".backup";
                 File.Move(p12Filename, backupFilename);
+                backupDone = true;
 
                 cmdLine = string.Format(@"pkcs12 -passin {0} -passout {0} -in {1} -out tmp.pem", QuoteArgument("pass:" + p12Password), QuoteArgument(backupFilename));
                 if (RunDosCommand(@"openssl.exe", cmdLine))
@@ -360,7 +362,13 @@ namespace testcertificat
             }
             catch
             {
-                return false;
+                correctResult = false;
+            }
+
+            // en cas d'échec, on remet le certificat d'origine
+            if (backupDone && !correctResult)
+            {
+                File.Move(backupFilename, p12Filename, true);
             }
             
             bool DeleteDone = false;
@@ -422,7 +430,7 @@ namespace testcertificat
         /// </summary>
         /// <param name="FileName">Executable</param>
         /// <param name="Arguments">Argument de la ligne de commande</param>
-        /// <returns>le process a-t-il démarré ?</returns>
+        /// <returns>le process a-t-il démarré et réussi ?</returns>
         private static bool RunDosCommand(string FileName, string Arguments)
         {
             System.Diagnostics.Process newProcess = new System.Diagnostics.Process();
@@ -441,6 +449,7 @@ namespace testcertificat
 
                     System.Threading.Thread.Sleep(500);
                 }
+                result = newProcess.ExitCode == 0;
             }
 
             newProcess.Close();
